@@ -1,0 +1,150 @@
+#region
+
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using BelneLia.Artemis.Infrastructure.RuntimeSystem;
+
+#endregion
+
+namespace BelneLia.Artemis.ROM
+{
+    public partial class OOMFProxy : IDisposable
+    {
+        #region Variables
+
+        private unsafe OOMFHostInProc2* _pOOMFHost;
+        private int _key;
+
+        #endregion
+
+        #region Constructors
+
+        public unsafe OOMFProxy()
+        {
+            _pOOMFHost = null;
+            // -1 and a null host mark an instance with no host attached.
+            _key = -1;
+        }
+
+        #endregion
+
+        #region Methods and Functions
+
+        #region Private
+
+        private void ReleaseHost()
+        {
+            Shutdown();
+        }
+
+        private void FinalizeHost()
+        {
+            Shutdown();
+        }
+
+        #endregion
+
+        #region Protected
+
+        #endregion
+
+        #region Public
+
+        public virtual int GetVariableValueAsUOM(string varName, string UOM, ref double Value)
+        {
+            int hr;
+            double dTHIS;
+            int iIndex = -1;
+            // A failed name lookup returns its code and leaves Value untouched.
+            hr = GetVariableIndexByName(varName, ref iIndex);
+            if ((hr != 0)) return hr;
+
+            dTHIS = 0;
+            hr = GetVariableValueAsUOM(iIndex, ref dTHIS, UOM);
+            if ((hr != 0)) return hr;
+            Value = dTHIS;
+            return default;
+        }
+
+        public virtual int SetVariables(string[] VarNames, double[] VarValues, string[] VarUOM)
+        {
+            int hr;
+            string strScript;
+            int nSize;
+            int iCount;
+            int iRtn = 0;
+            nSize = VarNames.Length;
+            hr = 0;
+            for (iCount = 0; iCount < nSize; iCount++)
+            {
+                // The value is formatted with the current culture, so a culture using a comma
+                // decimal separator would put a comma in the script text.
+                strScript = VarNames[iCount] + "=" + VarValues[iCount];
+                // A unit is appended in braces only when non-empty; a null unit entry throws here.
+                if (VarUOM[iCount].Length > 0) strScript = strScript + " {" + VarUOM[iCount] + "}";
+                // Each assignment runs even if an earlier one failed; only the last script's
+                // result is returned, and an empty array returns zero.
+                iRtn = ScriptExecute(strScript);
+            }
+
+            return iRtn;
+        }
+
+        public virtual int GetVariableValuesAsUOM(string[] VarNames, string[] VarUOM, ref double[] VarValues)
+        {
+            int hr;
+            int nSize;
+            int iCount;
+            int iTmp = VarNames.Length;
+            // VarUOM and VarValues must be at least as long as VarNames, or indexing throws.
+            for (iCount = 0; iCount < iTmp; iCount++)
+            {
+                double dTHIS;
+                int iIndex = -1;
+                hr = GetVariableIndexByName(VarNames[iCount], ref iIndex);
+                if ((hr != 0)) return hr;
+                dTHIS = 0;
+                // nSize holds the per-variable return code, not a size; the first nonzero code
+                // stops the loop with earlier slots already written.
+                nSize = GetVariableValueAsUOM(iIndex, ref dTHIS, VarUOM[iCount]);
+                if ((nSize != 0))
+                {
+                    return nSize;
+                }
+
+                VarValues[iCount] = dTHIS;
+            }
+
+            return default;
+        }
+
+        #endregion
+
+        #endregion
+
+        #region IDisposable Support
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if ((disposing != false))
+            {
+                Shutdown();
+            }
+            else
+            {
+                FinalizeHost();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            // Shutdown already ran, so the finalizer need not call it again.
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+    }
+}
