@@ -173,6 +173,34 @@ namespace BelneLia.Artemis.ROM
         }
 
         /// <summary>
+        /// Predicts in PREDICTION mode and tunes otherwise, then signals the named event, if one
+        /// was set, so the caller that started the run learns it ended.
+        /// </summary>
+        public virtual int Run()
+        {
+            _Data = new ROMData();
+            _SaveRTM = _RTMFile != null;
+
+            int retVal;
+            if (_Mode == RegressionMode.PREDICTION)
+            {
+                retVal = Predict();
+            }
+            else
+            {
+                retVal = Tune();
+            }
+
+            if (_EventName != null)
+            {
+                _EWH = new EventWaitHandle(false, EventResetMode.ManualReset, _EventName);
+                _EWH.Set();
+            }
+
+            return retVal;
+        }
+
+        /// <summary>
         /// Reads the dataset for its units, loads the given simulation, sets every input and output
         /// of B1 to the dataset's unit, then saves the simulation and its variable list under the
         /// new name.
@@ -208,7 +236,7 @@ namespace BelneLia.Artemis.ROM
             // read the hyp from FORTRAN into the simulation
             retVal = _pOOMFProxy.ScriptExecute("read simulation from \"" + hyplanFile + "\"");
 
-            string strFile = workingDir + "\\" + _UID + "unitconversion.ebs";
+            string strFile = Path.Combine(workingDir, _UID + "unitconversion.ebs");
             _TempFiles.Add(strFile);
             StreamWriter objFile = new StreamWriter(strFile);
             string strLine = "";
@@ -445,7 +473,7 @@ namespace BelneLia.Artemis.ROM
             for ( int record = 0; record < recordCount; record++)
             {
                 //prepare script for this record
-                string strFile = _WorkingDir + "\\" + _UID+ "hyppredict.ebs";
+                string strFile = Path.Combine(_WorkingDir, _UID+ "hyppredict.ebs");
                 _TempFiles.Add(strFile);
                 StreamWriter objFile = new StreamWriter(strFile);
                 string strLine = "";
@@ -516,7 +544,7 @@ namespace BelneLia.Artemis.ROM
             }
 
             string strLine;
-            string strFile = _WorkingDir + "\\" + _UID + "roinit.ebs";
+            string strFile = Path.Combine(_WorkingDir, _UID + "roinit.ebs");
             _TempFiles.Add(strFile);
             StreamWriter objFile = new StreamWriter(strFile);
             DateTime dt = DateTime.Now;
@@ -524,7 +552,7 @@ namespace BelneLia.Artemis.ROM
             objFile.WriteLine("// " + dt);
 
             string exepath = new RSUtility().GetExeDir();
-            objFile.WriteLine("load lib " + "\"" + exepath + "\\romodel.dll" + "\"");
+            objFile.WriteLine("load lib " + "\"" + Path.Combine(exepath, "romodel.dll") + "\"");
 
             // The block header lists SUBID, the assembly version, each dataset attribute as
             // KEY:VALUE, then a second VERSION entry, all in one bracketed list.
@@ -658,7 +686,7 @@ namespace BelneLia.Artemis.ROM
             for (int record = 0; record < recordCount; record++)
             {
                 //prepare script for this record
-                string strFileRecord = _WorkingDir + "\\" + _UID + "ropredict.ebs";
+                string strFileRecord = Path.Combine(_WorkingDir, _UID + "ropredict.ebs");
 
                 _TempFiles.Add(strFileRecord);
 
@@ -723,15 +751,15 @@ namespace BelneLia.Artemis.ROM
                 {
                     //when last dataset is done, save the RTM
                     string rtmFileToWrite;
-                    // A name with a backslash is taken as a path and used as is; a bare name is
+                    // A name with a directory separator is taken as a path and used as is; a bare name is
                     // placed in the working directory.
-                    if ( _RTMFile.Contains("\\"))
+                    if ( _RTMFile.Contains(Path.DirectorySeparatorChar))
                     {
                         rtmFileToWrite = _RTMFile;
                     }
                     else
                     {
-                        rtmFileToWrite = _WorkingDir + "\\" + _RTMFile;
+                        rtmFileToWrite = Path.Combine(_WorkingDir, _RTMFile);
                     }
                     // The variable list sits beside the saved simulation, e.g. "run.hyp" becomes
                     // "run_variables.txt"; a name without ".hyp" gets the same name as the
@@ -801,7 +829,7 @@ namespace BelneLia.Artemis.ROM
 
             // The helper writes the script into the working directory under the given name, so it
             // is invoked from there.
-            string script = "invoke " + "\"" + _WorkingDir + "\\" + ScriptName + "\"";
+            string script = "invoke " + "\"" + Path.Combine(_WorkingDir, ScriptName) + "\"";
 
             retVal = _pOOMFProxy.ScriptExecute(script);
 
@@ -841,6 +869,68 @@ namespace BelneLia.Artemis.ROM
 
         }
         
+        /// <summary>
+        /// Reads back the tuned factors of every output that has a tuning block, with a gamma for
+        /// each input the block holds; the first failed read returns its code.
+        /// </summary>
+        private int RetrieveTuningFactors()
+        {
+            int index = -1;
+            foreach (KeyValuePair<string, DataSetVariable> entry in _Data.Outputs)
+            {
+                string block = "TB_" + entry.Key;
+                // Outputs that were not tuned have no block
+                if (_pOOMFProxy.GetVariableIndexByName(block + ".ALPHA", ref index) != (int)ArtemisROMStatus.SUCCESS)
+                {
+                    continue;
+                }
+
+                int[] codes = new int[9];
+                DataSetTuningFactorGroup group = new DataSetTuningFactorGroup();
+                group.DepID = entry.Key;
+                group.Alpha = RetrieveVariableValue(block + ".ALPHA", out codes[0]);
+                group.AlphaLower = RetrieveVariableAttributeValue(block + ".ALPHA", VarInfoType.LOWER, out codes[1]);
+                group.AlphaUpper = RetrieveVariableAttributeValue(block + ".ALPHA", VarInfoType.UPPER, out codes[2]);
+                group.Beta = RetrieveVariableValue(block + ".BETA", out codes[3]);
+                group.BetaLower = RetrieveVariableAttributeValue(block + ".BETA", VarInfoType.LOWER, out codes[4]);
+                group.BetaUpper = RetrieveVariableAttributeValue(block + ".BETA", VarInfoType.UPPER, out codes[5]);
+                group.ScaleError = RetrieveVariableValue(block + ".VAR_SCALE_ERROR", out codes[6]);
+                group.BetaScaleError = RetrieveVariableValue(block + ".BETA_SCALE_ERROR", out codes[7]);
+                group.AlphaScaleError = RetrieveVariableValue(block + ".ALPHA_SCALE_ERROR", out codes[8]);
+
+                List<DataSetGamma> gammas = new List<DataSetGamma>();
+                foreach (KeyValuePair<string, DataSetVariable> input in _Data.Inputs)
+                {
+                    string gammaName = block + ".GAMMA_" + input.Key;
+                    if (_pOOMFProxy.GetVariableIndexByName(gammaName, ref index) != (int)ArtemisROMStatus.SUCCESS)
+                    {
+                        continue;
+                    }
+                    int[] gammaCodes = new int[4];
+                    DataSetGamma gamma = new DataSetGamma();
+                    gamma.IndepID = input.Key;
+                    gamma.Value = RetrieveVariableValue(gammaName, out gammaCodes[0]);
+                    gamma.LowerBound = RetrieveVariableAttributeValue(gammaName, VarInfoType.LOWER, out gammaCodes[1]);
+                    gamma.UpperBound = RetrieveVariableAttributeValue(gammaName, VarInfoType.UPPER, out gammaCodes[2]);
+                    gamma.GammaScaleError = RetrieveVariableValue(block + "." + input.Key + "_GAMMA_SCALE_ERROR", out gammaCodes[3]);
+                    foreach (int code in gammaCodes)
+                    {
+                        if (code != (int)ArtemisROMStatus.SUCCESS) return code;
+                    }
+                    gammas.Add(gamma);
+                }
+                group.Gammas = gammas.ToArray();
+
+                foreach (int code in codes)
+                {
+                    if (code != (int)ArtemisROMStatus.SUCCESS) return code;
+                }
+                _Data.TuningFactors[entry.Key] = group;
+            }
+
+            return (int)ArtemisROMStatus.SUCCESS;
+        }
+
         private double RetrieveVariableAttributeValue(string varname, VarInfoType attribute, out int retval)
         {
             double val = 0;
@@ -870,7 +960,7 @@ namespace BelneLia.Artemis.ROM
         private int WritePredictions()
         {
             // Open a new Results file
-            XmlTextWriter objXML = new XmlTextWriter(_WorkingDir + "\\" + _ResultsFile, null);
+            XmlTextWriter objXML = new XmlTextWriter(Path.Combine(_WorkingDir, _ResultsFile), null);
 
             // Set the writer to indented format (2 spaces per node)
             objXML.Formatting = Formatting.Indented;

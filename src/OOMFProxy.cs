@@ -51,6 +51,75 @@ namespace BelneLia.Artemis.ROM
 
         #region Public
 
+        // Creates the engine host this proxy forwards to
+        public virtual unsafe void Startup()
+        {
+            _pOOMFHost = OOMFHostInProc2.Create();
+            _key = _pOOMFHost->Key;
+        }
+
+        // Destroys the host if there is one; safe to call twice
+        public virtual unsafe void Shutdown()
+        {
+            if (_pOOMFHost != null)
+            {
+                OOMFHostInProc2.Destroy(_pOOMFHost);
+            }
+            _pOOMFHost = null;
+            _key = -1;
+        }
+
+        // Each call below forwards to the host and returns its code, 0 on success.
+        public virtual unsafe int SetCurrentDir(string dir)
+        {
+            return _pOOMFHost->SetCurrentDir(dir);
+        }
+
+        public virtual unsafe int CreateSimulation()
+        {
+            return _pOOMFHost->CreateSimulation();
+        }
+
+        public virtual unsafe int CloseSimulation()
+        {
+            return _pOOMFHost->CloseSimulation();
+        }
+
+        public virtual unsafe int ScriptExecute(string script)
+        {
+            return _pOOMFHost->ScriptExecute(script);
+        }
+
+        // Returns 1 when the solve converged
+        public virtual unsafe int Solve(ref string msg)
+        {
+            return _pOOMFHost->Solve(ref msg);
+        }
+
+        public virtual unsafe int GetVariableIndexByName(string varName, ref int index)
+        {
+            return _pOOMFHost->GetVariableIndexByName(varName, ref index);
+        }
+
+        // The host gives the value in the units it holds for the variable
+        public virtual unsafe int GetVariableValueAsUOM(int index, ref double Value, string UOM)
+        {
+            return _pOOMFHost->GetVariableValue(index, ref Value);
+        }
+
+        public virtual int GetVariableValueByName(string varName, ref double Value)
+        {
+            int iIndex = -1;
+            int hr = GetVariableIndexByName(varName, ref iIndex);
+            if ((hr != 0)) return hr;
+            return GetVariableValueAsUOM(iIndex, ref Value, "");
+        }
+
+        public virtual unsafe int GetVariableAttributes(string varName, VarInfoType attribute, ref double Value)
+        {
+            return _pOOMFHost->GetVariableAttribute(varName, attribute == VarInfoType.UPPER, ref Value);
+        }
+
         public virtual int GetVariableValueAsUOM(string varName, string UOM, ref double Value)
         {
             int hr;

@@ -202,6 +202,141 @@ namespace BelneLia.Artemis.ROM
 
 
       /// <summary>
+      /// Adds the inputs of the NN model for key, listed one a line in
+      /// IQ/<submodel>/<key>.txt, that the list does not hold yet. Returns 1 when the file is
+      /// missing.
+      /// </summary>
+      private int GetIndepsForNN(string key, List<string> indeps)
+      {
+         string file = Path.Combine(_IQDir, _SubModelID, key + ".txt");
+         if (File.Exists(file) == false)
+         {
+            return 1;
+         }
+         foreach (string line in File.ReadAllLines(file))
+         {
+            string id = line.Trim();
+            if (id.Length > 0 && indeps.Contains(id) == false)
+            {
+               indeps.Add(id);
+            }
+         }
+         return 0;
+      }
+
+      /// <summary>
+      /// The inputs of both the TOTAL and the DIFF model, stopping at the first failure.
+      /// </summary>
+      private int GetIndepsForNNDiff(string total, string diff, List<string> indeps)
+      {
+         int returncode = GetIndepsForNN(total, indeps);
+         if (returncode != 0)
+         {
+            return returncode;
+         }
+         return GetIndepsForNN(diff, indeps);
+      }
+
+      /// <summary>
+      /// Writes the tuning script: a tuning block per tuned output with its parameters and record
+      /// inputs, the fit and bounding objectives, the mass-balance blocks when the template has
+      /// balance variables, and the overall objective to minimize.
+      /// </summary>
+      private int GenerateScriptForTuning(bool yieldTuning)
+      {
+         _sb = new StringBuilder();
+         CalculateVarsMinMax();
+
+         _sb.AppendLine("// " + DateTime.Now);
+         _sb.AppendLine("load lib \"" + Path.Combine(new RSUtility().GetExeDir(), "romodel.dll") + "\"");
+
+         Dictionary<string, double> inputs = new Dictionary<string, double>();
+         foreach (KeyValuePair<string, DataSetVariable> kvpDep in _TuningDeps)
+         {
+            string depVar = kvpDep.Key;
+            if (IsTuningVar(depVar) == false)
+            {
+               continue;
+            }
+            string block = "TB_" + depVar;
+            _sb.AppendLine("add block " + block + " as romodel([SUBID:" + _SubModelID + ",DEPID:" + depVar + ",MODE:" + _Mode
+                           + ",RECORDS:" + _ROMData.RecordCount + ",YIELD:" + yieldTuning + "])");
+            _sb.AppendLine(block + ".ALPHA=1");
+            _sb.AppendLine(block + ".ALPHA.LOWER=" + alpha_lb.ToString(CultureInfo.InvariantCulture));
+            _sb.AppendLine(block + ".ALPHA.UPPER=" + alpha_ub.ToString(CultureInfo.InvariantCulture));
+            _sb.AppendLine(block + ".BETA=0");
+
+            foreach (KeyValuePair<string, DataSetVariable> kvp in _TuningIndeps)
+            {
+               if (IsTuningVar(kvp.Key) == false)
+               {
+                  continue;
+               }
+               _sb.AppendLine(block + ".GAMMA_" + kvp.Key + "=0");
+               // Inputs outside the output's NN model keep a zero gamma
+               if (DependencyList.ContainsKey(depVar) && DependencyList[depVar].Contains(kvp.Key) == false)
+               {
+                  _sb.AppendLine(block + ".GAMMA_" + kvp.Key + ".SPEC = CONST");
+               }
+            }
+
+            for (int i = 0; i < _ROMData.RecordCount; ++i)
+            {
+               SetUpTuningInputs(i, inputs);
+               foreach (KeyValuePair<string, double> kvp in inputs)
+               {
+                  _sb.AppendLine(block + "." + kvp.Key + "_" + i + "=" + kvp.Value.ToString(CultureInfo.InvariantCulture)
+                                 + " {" + _TuningIndeps[kvp.Key].UOM + "}");
+               }
+            }
+         }
+
+         PreFilterParameters();
+
+         int objIndex = 0;
+         foreach (KeyValuePair<string, DataSetVariable> kvpDep in _TuningDeps)
+         {
+            if (IsTuningVar(kvpDep.Key) == true)
+            {
+               GenerateScriptSSObj(objIndex, kvpDep.Key);
+               ++objIndex;
+            }
+         }
+
+         GenerateScriptForParamBounding();
+
+         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
+         if (_romtemplatehelper.GetTunableMassBalanceVariables(_TemplateID).Count > 0)
+         {
+            for (int i = 0; i < _ROMData.RecordCount; ++i)
+            {
+               _sb.AppendLine("add block BAL_" + i + " as robalance([SUBID:" + _SubModelID + "])");
+            }
+            if (_TemplateID.Contains("COK") == true)
+            {
+               ScriptHelper_COK();
+            }
+            else
+            {
+               ScriptHelper_VB();
+            }
+            includeBalObj = _TemplateID.Contains("FCC") || _TemplateID.Contains("REF") || _TemplateID.Contains("HCR");
+            GenerateScriptBalObj();
+         }
+
+         GenerateScriptLinearObj();
+         _sb.AppendLine("minimize RECOBJ");
+         _sb.AppendLine("solver DMO");
+
+         string file = Path.Combine(_WorkingDir, _ScriptFile);
+         _sw = new StreamWriter(file);
+         _sw.Write(_sb.ToString());
+         _sw.Close();
+         MarkAsTemp(file);
+         return 0;
+      }
+
+      /// <summary>
       /// One term per record compares the model output Y_i with the measured value. Every term has
       /// the same weight, which is the variable's range.
       /// </summary>
