@@ -218,14 +218,11 @@ namespace BelneLia.Artemis.ROM
             _WorkingDir = workingDir;
             // Set up OOMF Proxy
             int retVal = Startup();
-            // A proxy start failure returns true here, so callers cannot tell it apart from
-            // success.
+            // A proxy that cannot start (e.g. a missing working directory) fails the conversion
             if (retVal != 0)
             {
                 CleanUp();
-
-                // Log attempts the finish, even if it has errors
-                return true;
+                return false;
             }
 
             Dictionary<string, DataSetVariable> inputs = _Data.Inputs;
@@ -1037,7 +1034,7 @@ namespace BelneLia.Artemis.ROM
                     {
                         objXML.WriteStartElement("varvalue");
                         objXML.WriteAttributeString("set", Convert.ToString(v));
-                        objXML.WriteAttributeString("value", Convert.ToString(values[v]));
+                        objXML.WriteAttributeString("value", Convert.ToString(values[v], CultureInfo.InvariantCulture));
                         objXML.WriteEndElement();
                     }
 

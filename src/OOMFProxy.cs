@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Globalization;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using BelneLia.Artemis.Infrastructure.RuntimeSystem;
@@ -147,9 +148,8 @@ namespace BelneLia.Artemis.ROM
             hr = 0;
             for (iCount = 0; iCount < nSize; iCount++)
             {
-                // The value is formatted with the current culture, so a culture using a comma
-                // decimal separator would put a comma in the script text.
-                strScript = VarNames[iCount] + "=" + VarValues[iCount];
+                // The value is written with the invariant culture, as the engine reads it
+                strScript = VarNames[iCount] + "=" + VarValues[iCount].ToString(CultureInfo.InvariantCulture);
                 // A unit is appended in braces only when non-empty; a null unit entry throws here.
                 if (VarUOM[iCount].Length > 0) strScript = strScript + " {" + VarUOM[iCount] + "}";
                 // Each assignment runs even if an earlier one failed; only the last script's
