@@ -232,6 +232,13 @@ namespace BelneLia.Artemis.ROM
             _pOOMFProxy.CreateSimulation();
             // read the hyp from FORTRAN into the simulation
             retVal = _pOOMFProxy.ScriptExecute("read simulation from \"" + hyplanFile + "\"");
+            // A simulation that cannot be read leaves nothing to convert
+            if (retVal != 0)
+            {
+                _pOOMFProxy.CloseSimulation();
+                CleanUp();
+                return false;
+            }
 
             string strFile = Path.Combine(workingDir, _UID + "unitconversion.ebs");
             _TempFiles.Add(strFile);
@@ -259,8 +266,8 @@ namespace BelneLia.Artemis.ROM
             _pOOMFProxy.ScriptExecute(strLine);
 
             // The variable list is named after the new simulation, e.g. "plant.hyp" gives
-            // "plant_variables.txt".
-            string outVariablesFile = newHYPWithcustomUnits.Replace(".hyp", "_variables.txt");
+            // "plant_variables.txt", whatever its extension.
+            string outVariablesFile = Path.ChangeExtension(newHYPWithcustomUnits, null) + "_variables.txt";
             strLine = "write varfile [name, value, units, spec, lower, upper] to " + "\"" + outVariablesFile + "\"";
             int retVal2 = _pOOMFProxy.ScriptExecute(strLine);
 
@@ -269,8 +276,8 @@ namespace BelneLia.Artemis.ROM
             // Free memory
             CleanUp();
 
-            // Only the variable-list write decides the result; failures of the read, script or
-            // simulation write are not checked.
+            // After the read, only the variable-list write decides the result; failures of the
+            // script or simulation write are not checked.
             return retVal2 == 0 ? true : false;
         }
 
@@ -460,6 +467,7 @@ namespace BelneLia.Artemis.ROM
             if (retVal != 0)
             {
                 WriteLog("unable to read hyp file " + _hypfile);
+                return retVal;
             }
             Dictionary<string, DataSetVariable> inputs = _Data.Inputs;
             Dictionary<string, DataSetVariable> outputs = _Data.Outputs;
@@ -487,7 +495,12 @@ namespace BelneLia.Artemis.ROM
                 objFile.WriteLine("init block b1");
                 objFile.Close();
                 strLine = "invoke " + "\"" + strFile + "\"";
-                _pOOMFProxy.ScriptExecute(strLine);
+                retVal = _pOOMFProxy.ScriptExecute(strLine);
+                if (retVal != (int)ArtemisROMStatus.SUCCESS)
+                {
+                    WriteLog("Input error for dataset " + record);
+                    return retVal;
+                }
 
                 // Run the script
                 string msg = null;
@@ -720,7 +733,11 @@ namespace BelneLia.Artemis.ROM
 
 
                 int returnVal1 = _pOOMFProxy.ScriptExecute(strLineRecord);
-
+                if (returnVal1 != (int)ArtemisROMStatus.SUCCESS)
+                {
+                    WriteLog("ROM input failure for dataset " + record);
+                    return returnVal1;
+                }
 
                 string msg = null;
                 /// <summary>
@@ -759,9 +776,8 @@ namespace BelneLia.Artemis.ROM
                         rtmFileToWrite = Path.Combine(_WorkingDir, _RTMFile);
                     }
                     // The variable list sits beside the saved simulation, e.g. "run.hyp" becomes
-                    // "run_variables.txt"; a name without ".hyp" gets the same name as the
-                    // simulation file.
-                    string outVariablesFile = rtmFileToWrite.Replace(".hyp", "_variables.txt");
+                    // "run_variables.txt", whatever the simulation's extension.
+                    string outVariablesFile = Path.ChangeExtension(rtmFileToWrite, null) + "_variables.txt";
 
                     string buf = "write sim to " + "\"" + rtmFileToWrite + "\"";
                          _pOOMFProxy.ScriptExecute(buf);
@@ -956,6 +972,16 @@ namespace BelneLia.Artemis.ROM
 
         private int WritePredictions()
         {
+            // Yields are divided by the feed, so without FEEDMASS or FEEDVOL no results are written
+            foreach (KeyValuePair<string, DataSetVariable> entry in _Data.Outputs)
+            {
+                if (entry.Value.IsYield == true && _Data.Inputs.ContainsKey("FEEDMASS") == false && _Data.Inputs.ContainsKey("FEEDVOL") == false)
+                {
+                    WriteLog("No FEEDMASS or FEEDVOL input to divide yield " + entry.Key + " by");
+                    return (int)ArtemisROMStatus.FAILURE;
+                }
+            }
+
             // Open a new Results file
             XmlTextWriter objXML = new XmlTextWriter(Path.Combine(_WorkingDir, _ResultsFile), null);
 

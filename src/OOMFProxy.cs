@@ -152,9 +152,10 @@ namespace BelneLia.Artemis.ROM
                 strScript = VarNames[iCount] + "=" + VarValues[iCount].ToString(CultureInfo.InvariantCulture);
                 // A unit is appended in braces only when non-empty; a null unit entry throws here.
                 if (VarUOM[iCount].Length > 0) strScript = strScript + " {" + VarUOM[iCount] + "}";
-                // Each assignment runs even if an earlier one failed; only the last script's
-                // result is returned, and an empty array returns zero.
-                iRtn = ScriptExecute(strScript);
+                // Each assignment runs even if an earlier one failed; the first failure's code is
+                // returned, and an empty array returns zero.
+                hr = ScriptExecute(strScript);
+                if (iRtn == 0) iRtn = hr;
             }
 
             return iRtn;

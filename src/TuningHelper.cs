@@ -59,12 +59,16 @@ namespace BelneLia.Artemis.ROM
       {
          RSUtility rSUtility = new RSUtility();
          _IQDir = rSUtility.GetIQDir();
-         _TuningIndeps = _ROMData.Inputs;
+         _TuningIndeps = new Dictionary<string, DataSetVariable>(_ROMData.Inputs);
          // The dataset's log file replaces any file given to SetLogFile. That earlier file stays
          // marked as temp and is deleted on dispose.
          _LogFile = _ROMData.LogFile;
-         _TuningDeps = _ROMData.Outputs;
-         GetDependencyList();
+         _TuningDeps = new Dictionary<string, DataSetVariable>(_ROMData.Outputs);
+         int returncode = GetDependencyList();
+         if (returncode != 0)
+         {
+            return returncode;
+         }
          if (_ROMData.YieldTuning)
          {
             return GenerateScriptForTuning(true);
@@ -555,8 +559,8 @@ namespace BelneLia.Artemis.ROM
       }
       private void CleanUp()
       {
-         // These dictionaries are the same objects as the dataset's Inputs and Outputs, assigned
-         // in Run. Clearing them here empties the ROMData passed to SetDataSet as well.
+         // Run copies the dataset's Inputs and Outputs into these, so clearing them leaves the
+         // ROMData passed to SetDataSet whole.
          if (_YNN != null)
          {
             _YNN.Clear();
@@ -854,8 +858,9 @@ namespace BelneLia.Artemis.ROM
             _VarMins[kvp.Value.ID] = min;
             _VarMaxs[kvp.Value.ID] = max;
             // Indeps count as fixed when their spread is within 0.01% of max, not only on exact
-            // equality. Min 99.995 and max 100 give 1 - 0.99995 = 5e-5, so that variable is fixed.
-            if (Math.Abs(1.0 - (min / max)) < 0.0001)
+            // equality. Min 99.995 and max 100 give 1 - 0.99995 = 5e-5, so that variable is fixed;
+            // one that is zero in every record gives no ratio and is fixed by the equality.
+            if (min == max || Math.Abs(1.0 - (min / max)) < 0.0001)
             {
                _FixedVariableList.Add(kvp.Value.ID);
             }

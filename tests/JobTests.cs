@@ -112,6 +112,9 @@ namespace BelneLia.Artemis.ROM.Tests
                 double[] values = new double[2];
                 Assert.Equal(0, proxy.GetVariableValuesAsUOM(new[] { "A", "B" }, new[] { "t/h", "" }, ref values));
                 Assert.Equal(new[] { 2.5, 7.0 }, values);
+
+                // A failed earlier assignment is not hidden by a later one that works
+                Assert.NotEqual(0, proxy.SetVariables(new[] { "X.UPPER", "B" }, new[] { 5.0, 8.0 }, new[] { "", "" }));
             }
         }
 

@@ -9,7 +9,7 @@ namespace BelneLia.Artemis.ROM.Tests
     public class MendTests
     {
         [Fact]
-        public void ConversionIntoAMissingWorkingDirectoryFails()
+        public void ConversionFailsWithoutItsWorkingDirectoryOrASimulationToRead()
         {
             string dir = Fixture.NewDir();
             string hyp = Fixture.Simulation(dir, "B1.FEEDMASS 100000 kg/h");
@@ -17,7 +17,9 @@ namespace BelneLia.Artemis.ROM.Tests
             {
                 rom.SetDatasetFile(Fixture.Dataset(dir, "FCC_1", Fixture.FccInputs, Fixture.FccOutputs));
                 Assert.False(rom.ConvertHYPlanFileUnits(hyp, Path.Combine(dir, "missing"), "rom.log", Path.Combine(dir, "new.hyp")));
+                Assert.False(rom.ConvertHYPlanFileUnits(Path.Combine(dir, "none.hyp"), dir, "rom.log", Path.Combine(dir, "new.hyp")));
             }
+            Assert.False(File.Exists(Path.Combine(dir, "new.hyp")));
         }
 
         [Fact]

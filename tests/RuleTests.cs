@@ -147,6 +147,56 @@ namespace BelneLia.Artemis.ROM.Tests
         }
 
         [Fact]
+        public void PredictionFailsWithoutAFeedForItsYieldsOrASimulationToRead()
+        {
+            string dir = Fixture.NewDir();
+            string noFeed = Fixture.Dataset(dir, "FCC_1", new[] { Fixture.FccInputs[1] }, Fixture.FccOutputs);
+            using (ArtemisROM rom = Fixture.NewROM(dir, noFeed, "FCC_1", RegressionMode.PREDICTION, "pred.xml"))
+            {
+                Assert.NotEqual(0, rom.Run());
+            }
+            Assert.Contains("FEEDMASS or FEEDVOL", Fixture.Log(dir));
+
+            string dataset = Fixture.Dataset(dir, "FCC_1", Fixture.FccInputs, Fixture.FccOutputs);
+            using (ArtemisROM rom = Fixture.NewROM(dir, dataset, "FCC_1", RegressionMode.PREDICTION, "pred.xml"))
+            {
+                rom.setHYPFilePath(Path.Combine(dir, "none.hyp"));
+                Assert.NotEqual(0, rom.Run());
+            }
+            Assert.Contains("unable to read hyp file", Fixture.Log(dir));
+            Assert.False(File.Exists(Path.Combine(dir, "pred.xml")));
+        }
+
+        // Runs the tuning helper directly, as a caller that keeps its dataset would
+        private static int RunTuningHelper(ROMData data, string subModelID)
+        {
+            using (TuningHelper th = new TuningHelper())
+            {
+                th.SetWorkingDir(Fixture.NewDir());
+                th.SetScriptFile("rotune.ebs");
+                th.SetDataSet(data);
+                th.SetTemplate("FCC_1");
+                th.SetSubModelID(subModelID);
+                th.SetTuningSettings();
+                return th.Run();
+            }
+        }
+
+        [Fact]
+        public void TuningHelperLeavesTheDatasetWholeAndFailsWithoutAModelsInputs()
+        {
+            ROMData data = new ROMData();
+            Assert.Equal(0, data.LoadXMLForTuning(Fixture.Dataset(Fixture.NewDir(), "FCC_1", Fixture.FccInputs, Fixture.FccOutputs)));
+
+            Assert.Equal(0, RunTuningHelper(data, "ROFCC1"));
+            Assert.Equal(2, data.Inputs.Count);
+            Assert.Equal(2, data.Outputs.Count);
+
+            // No model inputs are installed for this submodel
+            Assert.NotEqual(0, RunTuningHelper(data, "ROFCC9"));
+        }
+
+        [Fact]
         public void SavedSimulationLandsInTheWorkingDirectoryUnlessItsNameIsAPath()
         {
             string dir = Fixture.NewDir();
