@@ -982,8 +982,8 @@ namespace BelneLia.Artemis.ROM
                 }
             }
 
-            // Open a new Results file
-            XmlTextWriter objXML = new XmlTextWriter(Path.Combine(_WorkingDir, _ResultsFile), null);
+            // Open a new Results file, closed on leaving the method even if a write throws
+            using XmlTextWriter objXML = new XmlTextWriter(Path.Combine(_WorkingDir, _ResultsFile), null);
 
             // Set the writer to indented format (2 spaces per node)
             objXML.Formatting = Formatting.Indented;
