@@ -2,8 +2,6 @@
 
 using System;
 using System.Globalization;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using BelneLia.Artemis.Infrastructure.RuntimeSystem;
 
 #endregion
@@ -112,7 +110,7 @@ namespace BelneLia.Artemis.ROM
         {
             int iIndex = -1;
             int hr = GetVariableIndexByName(varName, ref iIndex);
-            if ((hr != 0)) return hr;
+            if (hr != 0) return hr;
             return GetVariableValueAsUOM(iIndex, ref Value, "");
         }
 
@@ -124,17 +122,17 @@ namespace BelneLia.Artemis.ROM
         public virtual int GetVariableValueAsUOM(string varName, string UOM, ref double Value)
         {
             int hr;
-            double dTHIS;
+            double dValue;
             int iIndex = -1;
             // A failed name lookup returns its code and leaves Value untouched.
             hr = GetVariableIndexByName(varName, ref iIndex);
-            if ((hr != 0)) return hr;
+            if (hr != 0) return hr;
 
-            dTHIS = 0;
-            hr = GetVariableValueAsUOM(iIndex, ref dTHIS, UOM);
-            if ((hr != 0)) return hr;
-            Value = dTHIS;
-            return default;
+            dValue = 0;
+            hr = GetVariableValueAsUOM(iIndex, ref dValue, UOM);
+            if (hr != 0) return hr;
+            Value = dValue;
+            return 0;
         }
 
         public virtual int SetVariables(string[] VarNames, double[] VarValues, string[] VarUOM)
@@ -164,29 +162,27 @@ namespace BelneLia.Artemis.ROM
         public virtual int GetVariableValuesAsUOM(string[] VarNames, string[] VarUOM, ref double[] VarValues)
         {
             int hr;
-            int nSize;
             int iCount;
-            int iTmp = VarNames.Length;
+            int nSize = VarNames.Length;
             // VarUOM and VarValues must be at least as long as VarNames, or indexing throws.
-            for (iCount = 0; iCount < iTmp; iCount++)
+            for (iCount = 0; iCount < nSize; iCount++)
             {
-                double dTHIS;
+                double dValue;
                 int iIndex = -1;
                 hr = GetVariableIndexByName(VarNames[iCount], ref iIndex);
-                if ((hr != 0)) return hr;
-                dTHIS = 0;
-                // nSize holds the per-variable return code, not a size; the first nonzero code
-                // stops the loop with earlier slots already written.
-                nSize = GetVariableValueAsUOM(iIndex, ref dTHIS, VarUOM[iCount]);
-                if ((nSize != 0))
+                if (hr != 0) return hr;
+                dValue = 0;
+                // The first nonzero code stops the loop with earlier slots already written.
+                hr = GetVariableValueAsUOM(iIndex, ref dValue, VarUOM[iCount]);
+                if (hr != 0)
                 {
-                    return nSize;
+                    return hr;
                 }
 
-                VarValues[iCount] = dTHIS;
+                VarValues[iCount] = dValue;
             }
 
-            return default;
+            return 0;
         }
 
         #endregion
@@ -195,10 +191,9 @@ namespace BelneLia.Artemis.ROM
 
         #region IDisposable Support
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if ((disposing != false))
+            if (disposing)
             {
                 Shutdown();
             }
