@@ -82,7 +82,7 @@ namespace BelneLia.Artemis.ROM
         public virtual int setHYPFilePath(string file)
         {
             _hypfile = file;
-            return 0;
+            return (int)ArtemisROMStatus.SUCCESS;
         }
         
         // sets the member variable _WorkingDir
@@ -219,7 +219,7 @@ namespace BelneLia.Artemis.ROM
             // Set up OOMF Proxy
             int retVal = Startup();
             // A proxy that cannot start (e.g. a missing working directory) fails the conversion
-            if (retVal != 0)
+            if (retVal != (int)ArtemisROMStatus.SUCCESS)
             {
                 CleanUp();
                 return false;
@@ -233,7 +233,7 @@ namespace BelneLia.Artemis.ROM
             // read the hyp from FORTRAN into the simulation
             retVal = _pOOMFProxy.ScriptExecute("read simulation from \"" + hyplanFile + "\"");
             // A simulation that cannot be read leaves nothing to convert
-            if (retVal != 0)
+            if (retVal != (int)ArtemisROMStatus.SUCCESS)
             {
                 _pOOMFProxy.CloseSimulation();
                 CleanUp();
@@ -247,14 +247,14 @@ namespace BelneLia.Artemis.ROM
             foreach (KeyValuePair<string, DataSetVariable> entry in inputs)
             {
                 DataSetVariable dataSetVar = entry.Value;
-                strLine = "B1." + entry.Key.ToString();
+                strLine = "B1." + entry.Key;
                 strLine = strLine + ".UOM=" + " {" + dataSetVar.UOM + "}";
                 objFile.WriteLine(strLine);
             }
             foreach (KeyValuePair<string, DataSetVariable> entry in outputs)
             {
                 DataSetVariable dataSetVar = entry.Value;
-                strLine = "B1." + entry.Key.ToString();
+                strLine = "B1." + entry.Key;
                 strLine = strLine + ".UOM=" + " {" + dataSetVar.UOM + "}";
                 objFile.WriteLine(strLine);
             }
@@ -278,7 +278,7 @@ namespace BelneLia.Artemis.ROM
 
             // After the read, only the variable-list write decides the result; failures of the
             // script or simulation write are not checked.
-            return retVal2 == 0 ? true : false;
+            return retVal2 == (int)ArtemisROMStatus.SUCCESS;
         }
 
         public virtual bool AppendNewUnitsIfMissing()
@@ -464,7 +464,7 @@ namespace BelneLia.Artemis.ROM
         {
             //read hyp file
             int retVal = _pOOMFProxy.ScriptExecute("read simulation from \"" + _hypfile + "\"");
-            if (retVal != 0)
+            if (retVal != (int)ArtemisROMStatus.SUCCESS)
             {
                 WriteLog("unable to read hyp file " + _hypfile);
                 return retVal;
@@ -486,7 +486,7 @@ namespace BelneLia.Artemis.ROM
                 foreach (KeyValuePair<string, DataSetVariable> entry in inputs)
                 {
                     DataSetVariable dataSetVar = entry.Value;
-                    strLine = "B1." + entry.Key.ToString();
+                    strLine = "B1." + entry.Key;
                     double recordValue = dataSetVar.GetValues()[record];
                     strLine = strLine + "=" + recordValue.ToString(CultureInfo.InvariantCulture) + " {" + dataSetVar.UOM + "}";
                     objFile.WriteLine(strLine);
@@ -516,7 +516,7 @@ namespace BelneLia.Artemis.ROM
                 foreach (KeyValuePair<string, DataSetVariable> entry in outputs)
                 {
                     DataSetVariable dataSetVar = entry.Value;
-                    LstVarNames.Add("B1." + entry.Key.ToString());
+                    LstVarNames.Add("B1." + entry.Key);
                     LstVarUOM.Add(dataSetVar.UOM);
                 }
                 
@@ -588,7 +588,7 @@ namespace BelneLia.Artemis.ROM
                 double constVal = constVar.Value;
                 // Numbers are written with the invariant culture so the script always gets a dot
                 // decimal separator, whatever the machine's locale.
-                strLine = "B1." + entry.Key.ToString() + "=" + constVal.ToString(CultureInfo.InvariantCulture) + " {" + constVar.UOM + "}";
+                strLine = "B1." + entry.Key + "=" + constVal.ToString(CultureInfo.InvariantCulture) + " {" + constVar.UOM + "}";
                 objFile.WriteLine(strLine);
             }
 
@@ -596,33 +596,27 @@ namespace BelneLia.Artemis.ROM
             {
                 DataSetTuningFactorGroup tuningFactor = entry.Value;
                 string depVar = tuningFactor.DepID; 
-                double alpha = Convert.ToDouble(tuningFactor.Alpha);
+                double alpha = tuningFactor.Alpha;
                 string alphaValue = "B1.ALPHA_" + depVar + "=" + alpha.ToString(CultureInfo.InvariantCulture);
                 objFile.WriteLine(alphaValue);
-                double alphaLowerBound = Convert.ToDouble(tuningFactor.AlphaLower);
+                double alphaLowerBound = tuningFactor.AlphaLower;
                 objFile.WriteLine("B1.ALPHA_" + depVar + "_LB=" + alphaLowerBound.ToString(CultureInfo.InvariantCulture));
-                double AlphaUpperBound = Convert.ToDouble(tuningFactor.AlphaUpper);
+                double AlphaUpperBound = tuningFactor.AlphaUpper;
                 objFile.WriteLine("B1.ALPHA_" + depVar + "_UB=" + AlphaUpperBound.ToString(CultureInfo.InvariantCulture));
-                double beta = Convert.ToDouble(tuningFactor.Beta);
+                double beta = tuningFactor.Beta;
                 strLine = "B1.BETA_" + depVar + "=" + beta.ToString(CultureInfo.InvariantCulture);
                 objFile.WriteLine(strLine);
-                double betaLowerBound = Convert.ToDouble(tuningFactor.BetaLower);
+                double betaLowerBound = tuningFactor.BetaLower;
                 objFile.WriteLine("B1.BETA_" + depVar + "_LB=" + betaLowerBound.ToString(CultureInfo.InvariantCulture));
-                double BetaUpperBound = Convert.ToDouble(tuningFactor.BetaUpper);
+                double BetaUpperBound = tuningFactor.BetaUpper;
                 objFile.WriteLine("B1.BETA_" + depVar + "_UB=" + BetaUpperBound.ToString(CultureInfo.InvariantCulture));
-                double varScaleError = Convert.ToDouble(tuningFactor.ScaleError);
-                double varBetaScaleError = Convert.ToDouble(tuningFactor.BetaScaleError);
-                double varAlphaScaleError = Convert.ToDouble(tuningFactor.AlphaScaleError);
+                double varScaleError = tuningFactor.ScaleError;
+                double varBetaScaleError = tuningFactor.BetaScaleError;
+                double varAlphaScaleError = tuningFactor.AlphaScaleError;
 
-                string setScaleError;
-                setScaleError = varScaleError.ToString(CultureInfo.InvariantCulture);
-                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar + "_SCALE_ERROR=" + setScaleError);
-                string setBetaScaleError;
-                setBetaScaleError = varBetaScaleError.ToString(CultureInfo.InvariantCulture);
-                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar + "_BETA_SCALE_ERROR=" + setBetaScaleError);
-                string setAlphaScaleError;
-                setAlphaScaleError = varAlphaScaleError.ToString(CultureInfo.InvariantCulture);
-                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar+ "_ALPHA_SCALE_ERROR=" + setAlphaScaleError);
+                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar + "_SCALE_ERROR=" + varScaleError.ToString(CultureInfo.InvariantCulture));
+                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar + "_BETA_SCALE_ERROR=" + varBetaScaleError.ToString(CultureInfo.InvariantCulture));
+                objFile.WriteLine("B1.HYPERPARAMETERS." + depVar+ "_ALPHA_SCALE_ERROR=" + varAlphaScaleError.ToString(CultureInfo.InvariantCulture));
 
                 
 
@@ -636,20 +630,18 @@ namespace BelneLia.Artemis.ROM
                 for (int i = 0; i < depVarGammas.Length; i++)
                 {
                     string indVar = depVarGammas[i].IndepID;
-                    double gamma = Convert.ToDouble(depVarGammas[i].Value);
+                    double gamma = depVarGammas[i].Value;
                     strLine = "B1.GAMMA_" + depVar + "_" + indVar + "=" + gamma.ToString(CultureInfo.InvariantCulture);
                     objFile.WriteLine(strLine);
 
-                    double gammaLowerBound = Convert.ToDouble(depVarGammas[i].LowerBound);
+                    double gammaLowerBound = depVarGammas[i].LowerBound;
                     objFile.WriteLine("B1.GAMMA_" + depVar + "_" + indVar + "_LB=" + gammaLowerBound.ToString(CultureInfo.InvariantCulture));
 
-                    double gammaUpperBound = Convert.ToDouble(depVarGammas[i].UpperBound);
+                    double gammaUpperBound = depVarGammas[i].UpperBound;
                     objFile.WriteLine("B1.GAMMA_" + depVar + "_" + indVar + "_UB=" + gammaUpperBound.ToString(CultureInfo.InvariantCulture));
 
-                    double depVarIndVarScaleError = Convert.ToDouble(depVarGammas[i].GammaScaleError);
-                    string setDepVarIndVarScaleError;
-                    setDepVarIndVarScaleError = depVarIndVarScaleError.ToString(CultureInfo.InvariantCulture);
-                    objFile.WriteLine("B1." + depVar + "_" + indVar + "_GAMMA_SCALE_ERROR=" + setDepVarIndVarScaleError);
+                    double depVarIndVarScaleError = depVarGammas[i].GammaScaleError;
+                    objFile.WriteLine("B1." + depVar + "_" + indVar + "_GAMMA_SCALE_ERROR=" + depVarIndVarScaleError.ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -687,11 +679,11 @@ namespace BelneLia.Artemis.ROM
             foreach (KeyValuePair<string, DataSetVariable> entry in Outputs)
             {
                 DataSetVariable dataSetVar = entry.Value;
-                LstVarNames.Add("B1." + entry.Key.ToString());
+                LstVarNames.Add("B1." + entry.Key);
                 LstVarUOM.Add(dataSetVar.UOM);
             }
 
-            int recordCount = _Data.RecordCount; ;
+            int recordCount = _Data.RecordCount;
 
             for (int record = 0; record < recordCount; record++)
             {
@@ -708,15 +700,13 @@ namespace BelneLia.Artemis.ROM
                 foreach (KeyValuePair<string, DataSetVariable> entry in Inputs)
                 {
                     DataSetVariable dataSetVar = entry.Value;
-                    strLineRecord = "B1." + entry.Key.ToString();
+                    strLineRecord = "B1." + entry.Key;
                     double recordValue = dataSetVar.GetValues()[record];
                     strLineRecord = strLineRecord + "=" + recordValue.ToString(CultureInfo.InvariantCulture) + " {" + dataSetVar.UOM + "}";
                     objFileRecord.WriteLine(strLineRecord);
                 }
-                /// <summary>
-                /// Inputs are set before the block is initialised and constants after, so constants
-                /// are applied again after every init.
-                /// </summary>
+                // Inputs are set before the block is initialised and constants after, so constants
+                // are applied again after every init.
                 objFileRecord.WriteLine("init block B1");
 
                 Dictionary<string, DataSetConstantVariable> constantsRecord = _Data.Constants;
@@ -724,7 +714,7 @@ namespace BelneLia.Artemis.ROM
                 {
                     DataSetConstantVariable constVarRecord = entry.Value;
                     double constValRecord = constVarRecord.Value;
-                    strLineRecord = "B1." + entry.Key.ToString() + "=" + constValRecord.ToString(CultureInfo.InvariantCulture) + " {" + constVarRecord.UOM + "}";
+                    strLineRecord = "B1." + entry.Key + "=" + constValRecord.ToString(CultureInfo.InvariantCulture) + " {" + constVarRecord.UOM + "}";
                     objFileRecord.WriteLine(strLineRecord);
                 }
 
@@ -740,10 +730,8 @@ namespace BelneLia.Artemis.ROM
                 }
 
                 string msg = null;
-                /// <summary>
-                /// Solve signals success with 1, not with the SUCCESS status used by the other
-                /// proxy calls.
-                /// </summary>
+                // Solve signals success with 1, not with the SUCCESS status used by the other
+                // proxy calls.
                 int retVal = _pOOMFProxy.Solve(ref msg);
                 if (retVal != 1)
                 {
@@ -756,11 +744,9 @@ namespace BelneLia.Artemis.ROM
                     WriteLog("ROM converged for dataset " + record + "!");
                 }
 
-                /// <summary>
-                /// The simulation is saved only once, after the last record has solved, so the
-                /// saved file holds the final record's state. An earlier convergence failure
-                /// returns before this, so nothing is saved then.
-                /// </summary>
+                // The simulation is saved only once, after the last record has solved, so the
+                // saved file holds the final record's state. An earlier convergence failure
+                // returns before this, so nothing is saved then.
                 if (record == recordCount - 1 && _SaveRTM == true)
                 {
                     //when last dataset is done, save the RTM
@@ -955,12 +941,9 @@ namespace BelneLia.Artemis.ROM
         
         private double RetrieveVariableValue(string varname, out int retval)
         {
-            int x;
             double val = 0;
 
-            x = _pOOMFProxy.GetVariableValueByName(varname, ref val);
-
-            retval = x;
+            retval = _pOOMFProxy.GetVariableValueByName(varname, ref val);
 
             if (retval != (int)ArtemisROMStatus.SUCCESS)
             {
@@ -1014,8 +997,8 @@ namespace BelneLia.Artemis.ROM
             {
                 //make new xml node
                 objXML.WriteStartElement("attribute");
-                objXML.WriteAttributeString("value", attribute.Value.ToString());
-                objXML.WriteAttributeString("id", attribute.Key.ToString());
+                objXML.WriteAttributeString("value", attribute.Value);
+                objXML.WriteAttributeString("id", attribute.Key);
                 objXML.WriteEndElement();
             }
 
@@ -1031,7 +1014,7 @@ namespace BelneLia.Artemis.ROM
             {
                 foreach (KeyValuePair<string, DataSetVariable> entry in inputs)
                 {
-                    String id = entry.Key.ToString();
+                    String id = entry.Key;
                     DataSetVariable dataVar = entry.Value;
 
                     // The feed variable is captured while inputs are written because the yield
@@ -1082,7 +1065,7 @@ namespace BelneLia.Artemis.ROM
             {
                 foreach (KeyValuePair<string, DataSetVariable> entry in outputs)
                 {
-                    String id = entry.Key.ToString();
+                    String id = entry.Key;
                     DataSetVariable dataVar = entry.Value;
 
                     double[] values = dataVar.GetValues();
@@ -1176,8 +1159,8 @@ namespace BelneLia.Artemis.ROM
             {
                 //make new xml node
                 objXML.WriteStartElement("attribute");
-                objXML.WriteAttributeString("value", attribute.Value.ToString(CultureInfo.InvariantCulture));
-                objXML.WriteAttributeString("id", attribute.Key.ToString());
+                objXML.WriteAttributeString("value", attribute.Value);
+                objXML.WriteAttributeString("id", attribute.Key);
                 objXML.WriteEndElement();
 
             }
@@ -1190,13 +1173,13 @@ namespace BelneLia.Artemis.ROM
             objXML.WriteStartElement("tuningfactorgroups");
 
             //generated tuning factors
-            Dictionary<string, DataSetTuningFactorGroup> generateDateTuningFactors = _Data.TuningFactors;
+            Dictionary<string, DataSetTuningFactorGroup> generatedTuningFactors = _Data.TuningFactors;
 
-            if (generateDateTuningFactors != null)
+            if (generatedTuningFactors != null)
             {
-                foreach (KeyValuePair<string, DataSetTuningFactorGroup> entry in generateDateTuningFactors)
+                foreach (KeyValuePair<string, DataSetTuningFactorGroup> entry in generatedTuningFactors)
                 {
-                    String id = entry.Key.ToString();
+                    String id = entry.Key;
                     DataSetTuningFactorGroup dataSetTuningFactorGroup = entry.Value;
 
                     // Write values
@@ -1286,14 +1269,14 @@ namespace BelneLia.Artemis.ROM
         {
             // Deletion runs only when the HYPDEBUG environment variable is unset; if it is set to
             // any value, every listed file is kept on disk and also dropped from the list.
-            bool debugging = Environment.GetEnvironmentVariable("HYPDEBUG") == null ? true : false;
+            bool deleteFiles = Environment.GetEnvironmentVariable("HYPDEBUG") == null;
 
             HashSet<string> failedToDelete = new HashSet<string>();
 
 
             foreach (string file in _TempFiles)
             {
-                if (debugging)
+                if (deleteFiles)
                 {
                     if (File.Exists(file))
                     {
@@ -1321,9 +1304,8 @@ namespace BelneLia.Artemis.ROM
             // Only need to do something if this hasn't been started before
             if (_pOOMFProxy == null)
             {
-                OOMFProxy oomfp = new OOMFProxy();
-                _pOOMFProxy = oomfp;
-                oomfp.Startup();
+                _pOOMFProxy = new OOMFProxy();
+                _pOOMFProxy.Startup();
             }
 
             // Set working directory
@@ -1335,10 +1317,9 @@ namespace BelneLia.Artemis.ROM
         /// </summary>
         private int Shutdown()
         {
-            OOMFProxy oomfp = _pOOMFProxy;
-            if (oomfp != null)
+            if (_pOOMFProxy != null)
             {
-                oomfp.Shutdown();
+                _pOOMFProxy.Shutdown();
                 _pOOMFProxy = null;
             }
 
