@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using System.Globalization;
 using BelneLia.Artemis.RSInfrastructure;
-using System.Security.AccessControl;
 
 namespace BelneLia.Artemis.ROM
 {
@@ -309,8 +308,8 @@ namespace BelneLia.Artemis.ROM
 
          GenerateScriptForParamBounding();
 
-         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
-         if (_romtemplatehelper.GetTunableMassBalanceVariables(_TemplateID).Count > 0)
+         ROMTemplateHelper romTemplateHelper = new ROMTemplateHelper();
+         if (romTemplateHelper.GetTunableMassBalanceVariables(_TemplateID).Count > 0)
          {
             for (int i = 0; i < _ROMData.RecordCount; ++i)
             {
@@ -370,9 +369,6 @@ namespace BelneLia.Artemis.ROM
          string sbtem;
          double depValue = _TuningDeps[depVar].VarValues[datasetIndex].Value;
 
-         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
-
-
          sbtem = "[TERM" + datasetIndex + ",TB_" + depVar + ".Y_" + datasetIndex + "," +
                                              Convert.ToString(depValue, System.Globalization.CultureInfo.InvariantCulture) + "," +
                                              Convert.ToString(sd, System.Globalization.CultureInfo.InvariantCulture) + @"]";
@@ -395,7 +391,7 @@ namespace BelneLia.Artemis.ROM
          String sbtem;
          if (_TemplateID.Contains("FCC") == true)
          {
-            BelneLia.Artemis.RSInfrastructure.DataSetVariable h2sFrac = _TuningDeps["H2SFRAC"];
+            DataSetVariable h2sFrac = _TuningDeps["H2SFRAC"];
             _sb.AppendLine("sum squares objective OBJBAL = [ \\");
             for (int i = 0; i < _ROMData.RecordCount; ++i)
             {
@@ -642,18 +638,16 @@ namespace BelneLia.Artemis.ROM
                  return false;
          }
 
-         ROMTemplate lcRt;
-         lcRt = rt;
-         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
+         ROMTemplateHelper romTemplateHelper = new ROMTemplateHelper();
          // The template is cached in rt and fetched again only when the template ID has changed
          // since the last call.
-         if (lcRt == null)
+         if (rt == null)
          {
-            rt = _romtemplatehelper.GetTemplate(_TemplateID);
+            rt = romTemplateHelper.GetTemplate(_TemplateID);
          }
-         else if (lcRt.ID != _TemplateID)
+         else if (rt.ID != _TemplateID)
          {
-            rt = _romtemplatehelper.GetTemplate(_TemplateID);
+            rt = romTemplateHelper.GetTemplate(_TemplateID);
          }
 
          // Throws if the template has no such variable, so every key in the dependent and
@@ -673,8 +667,8 @@ namespace BelneLia.Artemis.ROM
          double depValue, feedmass, feedsul;
          String sbtem;
 
-         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
-         List<String> lsBal = _romtemplatehelper.GetTunableMassBalanceVariables(_TemplateID);
+         ROMTemplateHelper romTemplateHelper = new ROMTemplateHelper();
+         List<String> lsBal = romTemplateHelper.GetTunableMassBalanceVariables(_TemplateID);
 
 
 
@@ -721,7 +715,7 @@ namespace BelneLia.Artemis.ROM
                   depValue = kvp.Value.GetValues()[i];
 
                   val = kvp.Value.ConvertUOMValues(depValue);
-                  sbtem = templateBalID + "." + depVar.ToString() + "=" + val.ToString(CultureInfo.InvariantCulture);
+                  sbtem = templateBalID + "." + depVar + "=" + val.ToString(CultureInfo.InvariantCulture);
                   _sb.AppendLine(sbtem);
                }
             }
@@ -747,8 +741,8 @@ namespace BelneLia.Artemis.ROM
          double depValue, feedmass, feedsul;
          String sbtem;
 
-         ROMTemplateHelper _romtemplatehelper = new ROMTemplateHelper();
-         List<String> lsBal = _romtemplatehelper.GetTunableMassBalanceVariables(_TemplateID);
+         ROMTemplateHelper romTemplateHelper = new ROMTemplateHelper();
+         List<String> lsBal = romTemplateHelper.GetTunableMassBalanceVariables(_TemplateID);
 
 
          foreach (KeyValuePair<String, DataSetVariable> kvp in _TuningDeps)
@@ -793,7 +787,7 @@ namespace BelneLia.Artemis.ROM
                {
                   depValue = kvp.Value.GetValues()[i];
                   val = kvp.Value.ConvertUOMValues(depValue);
-                  sbtem = templateBalID + "." + depVar.ToString() + "=" + val.ToString(CultureInfo.InvariantCulture);
+                  sbtem = templateBalID + "." + depVar + "=" + val.ToString(CultureInfo.InvariantCulture);
                   _sb.AppendLine(sbtem);
                }
             }
@@ -819,7 +813,7 @@ namespace BelneLia.Artemis.ROM
          _VarMaxs = new Dictionary<string, double>();
 
          _FixedVariableList = new List<string>();
-         double max, min, cur, newVal;
+         double max, min, cur;
          DataSetVariable curVar;
          int i;
          int count = _ROMData.RecordCount;
@@ -1016,13 +1010,7 @@ namespace BelneLia.Artemis.ROM
                _sb.AppendLine(", \\");
             }
 
-            double max, min;
-            String key = kvpDep.Value.ID;
-            _VarMins.TryGetValue(key, out min);
-            _VarMaxs.TryGetValue(key, out max);
-
-            // Alpha has both target and weight fixed at 1.0, so the range values read just above
-            // do not enter the term.
+            // Alpha has both target and weight fixed at 1.0
             alphaBounds = "[" + "T" + i + @"_0" + "," + "TB_" + kvpDep.Value.ID + @".ALPHA " + @", 1.0, 1.0]";
             i = i + 1;
 
