@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BelneLia.Artemis.ROM.Tests
 {
-    // The rules the jobs rest on: the tuning script, dataset loading, Run's error paths, where
+    // The rules the runs rest on: the tuning script, dataset loading, Run's error paths, where
     // the simulation is saved, and the proxy's reading of several values
     public class RuleTests
     {

@@ -5,8 +5,9 @@ using Xunit;
 
 namespace BelneLia.Artemis.ROM.Tests
 {
-    // The two slips of the first commit that gave wrong results
-    public class MendTests
+    // Two faults that gave wrong results: a conversion that reported success without its working
+    // directory or a simulation to read, and numbers written with a comma under a comma-decimal culture
+    public class RegressionTests
     {
         [Fact]
         public void ConversionFailsWithoutItsWorkingDirectoryOrASimulationToRead()

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace BelneLia.Artemis.ROM.Tests
 {
-    // One test a job, each through ArtemisROM or OOMFProxy as a caller uses them
-    public class JobTests
+    // One test for each use of the library, each through ArtemisROM or OOMFProxy as a caller uses them
+    public class EndToEndTests
     {
         private static string Tune(string dir, string dataset)
         {
